@@ -333,6 +333,7 @@ namespace FileHash {
             if (!Arg.bNoError) {
                 Console.Error.WriteLine("ファイル名入力待ちでタイムアウトです。{0}ミリ秒", oTimer.Interval);
             }
+            oInput = null;  // 読込中の標準入力は閉じない(Close が ReadLine の終わりを待つため)
             CloseResource(true);
             Environment.Exit((int)eExit.Timeout);
         }
