@@ -93,14 +93,13 @@ public class FileHashTests : IDisposable {
     }
 
     [Theory]
-    [InlineData(null)]
+    [InlineData]
     [InlineData("-U")]
-    public void HashesListFileIntoOutputFile(string? sEncodingOption) {
-        Encoding oEncoding = sEncodingOption == null ? Encoding.UTF8 : Encoding.Unicode;
+    public void HashesListFileIntoOutputFile(params string[] sEncodingOption) {
+        Encoding oEncoding = sEncodingOption.Length == 0 ? Encoding.UTF8 : Encoding.Unicode;
         Write("日本語.txt", bAbc);
         File.WriteAllText(Path.Combine(sDir, "list.txt"), "日本語.txt\n", oEncoding);
-        string[] sArgs = sEncodingOption == null ? ["-i", "list.txt", "-o", "out.txt", "-p"] : ["-i", "list.txt", "-o", "out.txt", "-p", sEncodingOption];
-        Assert.Equal((0, "", ""), Run(sArgs));
+        Assert.Equal((0, "", ""), Run(["-i", "list.txt", "-o", "out.txt", "-p", .. sEncodingOption]));
         byte[] bExpected = [.. oEncoding.GetPreamble(), .. oEncoding.GetBytes(Sha1(bAbc) + " 日本語.txt\n")];
         Assert.Equal(bExpected, File.ReadAllBytes(Path.Combine(sDir, "out.txt")));
     }
