@@ -127,12 +127,18 @@ public class FileHashTests : IDisposable {
     }
 
     [Fact]
-    public void MissingFileEndsTheRunUnlessContinued() {
+    public void MissingOrUnreadableFileEndsTheRunUnlessContinued() {
         Write("abc.txt", bAbc);
         Assert.Equal((3, "", "ファイルが見つかりません。nope.txt\n"), Run("nope.txt", "abc.txt"));
         Assert.Equal((0, Sha1(bAbc) + "\n", "ファイルが見つかりません。nope.txt\n"), Run("-c", "nope.txt", "abc.txt"));
         Assert.Equal((3, "", ""), Run("-n", "nope.txt", "abc.txt"));
         Assert.Equal((0, "*見つかりません。nope.txt\n" + Sha1(bAbc) + "\n", ""), Run("-e", "-c", "nope.txt", "abc.txt"));
+
+        // /proc/self/mem opens, but reading its first block fails.
+        Assert.Equal((5, "", ""), Run("-n", "/proc/self/mem", "abc.txt"));
+        var r = Run("-c", "/proc/self/mem", "abc.txt");
+        Assert.Equal((0, Sha1(bAbc) + "\n"), (r.nExit, r.sOut));
+        Assert.StartsWith("ファイルを読めません。", r.sErr);
     }
 
     [Theory]

@@ -205,7 +205,7 @@ namespace FileHash {
                             oErrorOut.WriteLine("ファイルを読めません。{0} {1}", sError, sTargetFile);
                         }
                         if (Arg.bContinue) {
-                            continue;
+                            break;
                         } else {
                             oRet = eExit.CanNotRead;
                             break;
@@ -234,13 +234,16 @@ namespace FileHash {
                     }
                 }
                 StringBuilder oResult = new StringBuilder();
-                if (oFStream.Position != oFStream.Length) {
+                if (oFStream.CanRead && oFStream.Position != oFStream.Length) {
                     oResult.Append(sQuickMark);
                 }
                 oBReader.Close();
                 oFStream.Close();
                 if (oRet != eExit.Success) {
                     break;
+                }
+                if (bBytes == null) {  // 読めなかったファイルは飛ばして次へ
+                    continue;
                 }
                 if (Arg.bMD5) {
                     HashFinalResult(oMD5Hash, bBytes, ref oResult);
