@@ -17,16 +17,16 @@ namespace FileHash {
         private static TextReader          oInput     = null;
         private static TextWriter          oOutput    = null;
         private static TextWriter          oErrorOut  = null;
-        private static nint                hMutex     = IntPtr.Zero;
+        private static IntPtr              hMutex     = IntPtr.Zero;
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern nint OpenMutex(uint dwDesiredAccess, bool bInheritHandle, string lpName);
+        static extern IntPtr OpenMutex(uint dwDesiredAccess, bool bInheritHandle, string lpName);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern uint WaitForSingleObject(nint hHandle, uint dwMilliseconds);
+        static extern uint WaitForSingleObject(IntPtr hHandle, uint dwMilliseconds);
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool CloseHandle(nint hHandle);
+        static extern bool CloseHandle(IntPtr hHandle);
 
         /// <summary>
         /// 終了コード
