@@ -277,14 +277,14 @@ namespace FileHash {
         /// <summary>
         /// ハッシュ計算結果を取得
         /// </summary>
-        private static void HashFinalResult(HashAlgorithm oHash, byte[] bBytes, ref StringBuilder sResult) {
+        private static void HashFinalResult(HashAlgorithm oHash, byte[] bBytes, ref StringBuilder oResult) {
             string    sFmt    = Arg.bLowerCase ? "x2" : "X2";
             oHash.TransformFinalBlock(bBytes, 0, bBytes.Length);
-            if (sResult.Length != 0) {
-                sResult.Append(' ');
+            if (oResult.Length != 0) {
+                oResult.Append(' ');
             }
             foreach (byte b in oHash.Hash) {
-                sResult.Append(b.ToString(sFmt));
+                oResult.Append(b.ToString(sFmt));
             }
             oHash.Clear();
         }
@@ -349,13 +349,13 @@ namespace FileHash {
             eExit    oRet     = eExit.Different;
             int      nSame    = 0;
             int      nLen     = 0;
-            bool     bResult  = false;
+            bool     bSizeDiffers = false;
             string   sError   = "";
             string[] sFiles   = { Arg.sFileA, Arg.sFileB };
             FileInfo oFileA = new FileInfo(sFiles[0]);
             FileInfo oFileB = new FileInfo(sFiles[1]);
-            bResult = oFileA.Length != oFileB.Length;
-            if (!bResult) {
+            bSizeDiffers = oFileA.Length != oFileB.Length;
+            if (!bSizeDiffers) {
                 FileStream[]   oFStreams  = new FileStream[2];
                 BinaryReader[] oBReaders  = new BinaryReader[2];
                 for (int i = 0; i < 2; i++) {
@@ -388,9 +388,9 @@ namespace FileHash {
                     if (oRet == eExit.CanNotRead) {
                         break;
                     }
-                    bResult = bBytes[0].Length != bBytes[1].Length;
+                    bSizeDiffers = bBytes[0].Length != bBytes[1].Length;
                     nLen += bBytes[0].Length;
-                    if (bResult) {
+                    if (bSizeDiffers) {
                         break;
                     } else {
                         int nIdx;
@@ -420,7 +420,7 @@ namespace FileHash {
                 oInfo.Append("最初から ").Append(nLen.ToString("#,##0")).Append(" バイト目まで全て同じ内容です。");
             } else if (oRet == eExit.Different) {
                 oInfo.Append("違うファイルです。");
-                if (bResult) {
+                if (bSizeDiffers) {
                     oInfo.Append("ファイルサイズが違います。");
                 } else {
                     oInfo.Append("バイト位置: ").Append((nSame + 1).ToString("#,##0"));
